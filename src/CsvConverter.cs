@@ -7,11 +7,8 @@ using System.Text;
 
 using Alnotor.Data;
 using Alnotor.Warehouse;
-using Alnotor.PrintAgent;
 using Alnotor.Parsing;
 using Alnotor.DataCollection;
-using Alnotor.WhUtils;
-using Alnotor.IO;
 
 namespace Alnotor.ZalvaVik
 {

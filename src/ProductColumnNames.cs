@@ -2,7 +2,6 @@ using System;
 using Alnotor.DataCollection.DataAccess;
 using System.Collections.Generic;
 using Alnotor.Warehouse;
-using Alnotor.Serialization;
 using Description = System.ComponentModel.DescriptionAttribute;
 using Alnotor.DataCollection.Xml;
 using Alnotor.Tools;

@@ -1,16 +1,12 @@
 using System;
 using Alnotor.Warehouse.Alnotor_Warehouse;
 using Alnotor.Warehouse;
-using Alnotor.IO;
 using System.IO;
 using Alnotor.DataCollection.Xml;
-using Alnotor.Serialization;
 using System.Collections.Generic;
-using Alnotor.Saml;
 using Alnotor.Conversion;
 using System.Xml;
 using System.Text;
-using Alnotor.Collections;
 using Alnotor.Infrastructure;
 using System.Windows.Forms;
 using Alnotor.Licensing;

@@ -74,12 +74,11 @@ namespace Alnotor.Warehouse
 		private static object ConvertTo(object value, Type type)
 		{
 			if (value == null) return null;
-			Type target = Nullable.GetUnderlyingType(type) ?? type;
-			if (target.IsInstanceOfType(value)) return value;
+			if (type.IsInstanceOfType(value)) return value;
 			// An empty text means "no value" for anything but a string.
 			string text = value as string;
-			if (text != null && text.Trim().Length == 0 && target != typeof(string)) return null;
-			return Convert.ChangeType(value, target, CultureInfo.CurrentCulture);
+			if (text != null && text.Trim().Length == 0 && type != typeof(string)) return null;
+			return Convert.ChangeType(value, type, CultureInfo.CurrentCulture);
 		}
 	}
 

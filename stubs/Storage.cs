@@ -73,10 +73,6 @@ namespace Alnotor.Infrastructure
 	{
 		private AppSettings cacheSettings;
 
-		public AppInstance()
-		{
-		}
-
 		public string Id { get; set; }
 
 		public AppSettings CacheSettings
@@ -100,10 +96,6 @@ namespace Alnotor.Infrastructure
 
 	public class AppsManager
 	{
-		public AppsManager()
-		{
-		}
-
 		public AppInstanceCollection GetAppInstances(bool sorted)
 		{
 			AppInstanceCollection result = new AppInstanceCollection();
@@ -121,10 +113,6 @@ namespace Alnotor.Warehouse.Alnotor_Warehouse
 	public class StorageConnector
 	{
 		private AppInstance currentApp;
-
-		public StorageConnector()
-		{
-		}
 
 		/// <summary>
 		/// The external system this tool registered as.
@@ -150,7 +138,7 @@ namespace Alnotor.Warehouse.Alnotor_Warehouse
 
 		public string GetConnectedDeviceId()
 		{
-			string deviceId = CurrentApp.GetSettings().DeviceId;
+			string deviceId = currentApp.GetSettings().DeviceId;
 			if (string.IsNullOrEmpty(deviceId)) throw new Exception("Терминал не подключен.");
 			return deviceId;
 		}
@@ -243,18 +231,9 @@ namespace Alnotor.Warehouse.Alnotor_Warehouse
 			StorageFiles.Save(doc, DocumentFile(doc.Id));
 		}
 
-		private AppInstance CurrentApp
-		{
-			get
-			{
-				if (currentApp == null) throw new Exception("Приложение не выбрано.");
-				return currentApp;
-			}
-		}
-
 		private string AppFile(string name)
 		{
-			return Path.Combine(StorageFiles.AppFolder(CurrentApp.Id), name);
+			return Path.Combine(StorageFiles.AppFolder(currentApp.Id), name);
 		}
 
 		private string TableFile(string tableName)
@@ -360,7 +339,6 @@ namespace Alnotor.Warehouse
 
 		public void AddProductToUploadArr(object[] values)
 		{
-			if (book == null) throw new Exception("Загрузка номенклатуры не начата.");
 			Product product = new Product();
 			Packing packing = new Packing();
 			for (int i = 0; i < Math.Min(productFields.Length, values.Length); i++)
@@ -378,12 +356,7 @@ namespace Alnotor.Warehouse
 			Product uploaded;
 			if (uploadedProducts.TryGetValue(product.Id, out uploaded))
 			{
-				if (addPackings)
-				{
-					int same = uploaded.Packings.FindIndex(p => p.Id == packing.Id);
-					if (same >= 0) uploaded.Packings[same] = packing;
-					else uploaded.Packings.Add(packing);
-				}
+				if (addPackings) uploaded.Packings.Add(packing);
 				return;
 			}
 			int index = book.Products.FindIndex(p => p.Id == product.Id);
@@ -396,7 +369,6 @@ namespace Alnotor.Warehouse
 
 		public void EndUploadProductsArr()
 		{
-			if (book == null) return;
 			connector.SaveProducts(book);
 			book = null;
 			uploadedProducts = null;
@@ -414,7 +386,6 @@ namespace Alnotor.Warehouse
 
 		public void AddCellToUploadArr(object[] values)
 		{
-			if (cellsEnvironment == null) throw new Exception("Загрузка ячеек не начата.");
 			string warehouseId = null;
 			Cell cell = new Cell();
 			for (int i = 0; i < Math.Min(cellFields.Length, values.Length); i++)
@@ -432,7 +403,6 @@ namespace Alnotor.Warehouse
 
 		public void EndUploadCellsArr()
 		{
-			if (cellsEnvironment == null) return;
 			cellsEnvironment.Version++;
 			connector.SaveEnvironment(cellsEnvironment);
 			cellsEnvironment = null;
@@ -456,7 +426,6 @@ namespace Alnotor.Warehouse
 
 		public void AddRowToUploadTableArr(object[] values)
 		{
-			if (tableRows == null) throw new Exception("Загрузка таблицы не начата.");
 			TableExchangeEventArgs adding = new TableExchangeEventArgs();
 			Raise(UploadingTableRowAdding, adding);
 			Row row = adding.Row ?? new Row();
@@ -471,7 +440,6 @@ namespace Alnotor.Warehouse
 
 		public void EndUploadTableArr()
 		{
-			if (tableRows == null) return;
 			TableExchangeEventArgs e = new TableExchangeEventArgs { Rows = tableRows };
 			Raise(UploadingTableEnding, e);
 			connector.SaveTable(new DocumentTable { Name = tableName, Rows = e.Rows ?? tableRows });

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Alnotor.Infrastructure;
 using Xunit;
 
 namespace Alnotor.ZalvaVik.Tests
@@ -35,6 +36,9 @@ namespace Alnotor.ZalvaVik.Tests
 			{
 				Assert.Equal("Приложение 'nope' не найдено.", Assert.ThrowsAny<Exception>(() => work.Start("nope")).Message);
 				Assert.Equal("demo", work.Start("").SelectApp("").Id);
+				Synchronizer sync = new Synchronizer();
+				sync.SelectApp(new AppsManager().GetAppInstances(true)[0]);
+				Assert.Equal("demo", sync.Connector.GetCurrentApp().Id);
 			}
 		}
 

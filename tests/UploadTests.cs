@@ -56,35 +56,23 @@ namespace Alnotor.ZalvaVik.Tests
 		{
 			using (WorkFolder work = new WorkFolder())
 			{
-				work.Write("Upload/Поставщики.csv", "Код;Название\nS1;ООО Ромашка\nS2;ИП Иванов\n");
-				work.Write("Templates/Upload/Поставщики.cs", @"using Alnotor.Warehouse;
-public class Suppliers : Alnotor.ZalvaVik.ITableProcessor
-{
-	public RowCollection OnPreTable(DocumentTableInfo info) { return new RowCollection(); }
-	public void OnPostTable(DocumentTableInfo info, ref RowCollection rows) { rows.RemoveAt(0); }
-	public Row OnPreTableRow(DocumentTableInfo info) { Row row = new Row(); row.SetField(""Источник"", ""скрипт""); return row; }
-	public bool OnPostTableRow(DocumentTableInfo info, ref Row row) { return (string)row.GetField(""Код"") != ""S2""; }
-}");
-				work.Start().Upload();
-				string stored = work.Read("Storage/demo/Tables/Поставщики.xml");
-				Assert.DoesNotContain("S1", stored);
-				Assert.DoesNotContain("S2", stored);
-
-				work.Write("Templates/Upload/Поставщики.cs", @"using Alnotor.Warehouse;
-public class Suppliers : Alnotor.ZalvaVik.ITableProcessor
-{
-	public RowCollection OnPreTable(DocumentTableInfo info) { return null; }
-	public void OnPostTable(DocumentTableInfo info, ref RowCollection rows) { }
-	public Row OnPreTableRow(DocumentTableInfo info) { Row row = new Row(); row.SetField(""Источник"", ""скрипт""); return row; }
-	public bool OnPostTableRow(DocumentTableInfo info, ref Row row) { return (string)row.GetField(""Код"") != ""S2""; }
-}");
 				work.Write("Upload/Поставщики.csv", "Код;Название\nS1;ООО Ромашка\nS2;ИП Иванов\nS3;ООО Лютик\n");
+				work.Write("Templates/Upload/Поставщики.cs", @"using Alnotor.Warehouse;
+public class Suppliers : Alnotor.ZalvaVik.ITableProcessor
+{
+	public RowCollection OnPreTable(DocumentTableInfo info) { RowCollection rows = new RowCollection(); rows.Add(new Row()); return rows; }
+	public void OnPostTable(DocumentTableInfo info, ref RowCollection rows) { rows.RemoveAt(rows.Count - 1); }
+	public Row OnPreTableRow(DocumentTableInfo info) { Row row = new Row(); row.SetField(""Источник"", ""скрипт""); return row; }
+	public bool OnPostTableRow(DocumentTableInfo info, ref Row row) { return (string)row.GetField(""Код"") != ""S2""; }
+}");
 				work.Start().Upload();
-				stored = work.Read("Storage/demo/Tables/Поставщики.xml");
+
+				string stored = work.Read("Storage/demo/Tables/Поставщики.xml");
+				Assert.Equal(3, stored.Split(new[] { "<Row>" }, StringSplitOptions.None).Length);
 				Assert.Contains("S1", stored);
 				Assert.Contains("скрипт", stored);
 				Assert.DoesNotContain("S2", stored);
-				Assert.Contains("S3", stored);
+				Assert.DoesNotContain("S3", stored);
 			}
 		}
 

@@ -57,7 +57,7 @@ namespace Alnotor.ZalvaVik
 			// Pads with nulls up to FieldsCount; longer rows are not cut short.
 			if ((ReturnResult.Count < FieldsCount))
 			{
-				for (int k = 0; k < (FieldsCount - ReturnResult.Count); k++)
+				for (int k = ReturnResult.Count; k < FieldsCount; k++)
 					ReturnResult.Add(null);
 			}
 

@@ -6,9 +6,4 @@ namespace Alnotor.ZalvaVik
 	/// Обработчик события о ходе выполнения.
 	/// </summary>
 	public delegate void ProgressEventHandler(object sender, ProgressInfo e);
-
-	/// <summary>
-	/// Обработчик события об окончании работы.
-	/// </summary>
-	public delegate void WorkCompletedEventHandler(object sender, WorkCompleteInfo e);
 }

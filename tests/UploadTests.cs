@@ -81,7 +81,7 @@ public class Suppliers : Alnotor.ZalvaVik.ITableProcessor
 		{
 			using (WorkFolder work = new WorkFolder())
 			{
-				work.Write("Templates/Upload/Приход.csv", "#Document\nName;Поставщик\n#CurrentItems\nProductId;Количество;Серия\n");
+				work.Write("Templates/Upload/Приход.csv", "#Document\nName;Поставщик\n#CurrentItems\nProductId;Количество;Серия;Партия\n");
 				work.Write("Templates/Upload/Приход.cs", @"using Alnotor.Warehouse;
 public class Receipt : Alnotor.ZalvaVik.IDocumentImportProcessor
 {
@@ -94,15 +94,15 @@ public class Receipt : Alnotor.ZalvaVik.IDocumentImportProcessor
 	public bool OnPostDocTableRow(DocumentType docType, DocumentTableInfo info, Row row) { return true; }
 	public void OnPostImport(DocumentType docType, Document doc) { doc.Appointment = ""скрипт""; }
 }");
-				work.Write("Upload/Приход_7.csv", "#Document\nПН-7;ООО Ромашка\n#CurrentItems\nP1;2;11\nP2;3;12\n");
+				work.Write("Upload/Приход_7.csv", "#Document\nПН-7;ООО Ромашка\n#CurrentItems\nP1;2;11\nP2;3;12\nP3;1\n");
 				work.Start().Upload();
 
 				Document doc = work.Storage().GetDocuments(null, false).Single();
 				Assert.Equal("ПН-7", doc.Name);
 				Assert.Equal("скрипт", doc.Appointment);
-				DocumentItem item = doc.CurrentItems.Single();
-				Assert.Equal(2m, item.CurrentQuantity);
-				Assert.Equal("11", item.GetField("Серия"));
+				Assert.Equal(new[] { "P1", "P3" }, doc.CurrentItems.Select(i => i.ProductId));
+				Assert.Equal(2m, doc.CurrentItems[0].CurrentQuantity);
+				Assert.Equal("11", doc.CurrentItems[0].GetField("Серия"));
 			}
 		}
 

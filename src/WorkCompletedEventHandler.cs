@@ -1,0 +1,9 @@
+using System;
+
+namespace Alnotor.ZalvaVik
+{
+	/// <summary>
+	/// Обработчик события об окончании работы.
+	/// </summary>
+	public delegate void WorkCompletedEventHandler(object sender, WorkCompleteInfo e);
+}

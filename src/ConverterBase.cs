@@ -1179,9 +1179,9 @@ namespace Alnotor.ZalvaVik
 				var table = e.Rows;
 				if (table != null)
 				{
-					// The processor may replace the collected rows through ref. Only the local
-					// variable is updated, so e.Rows is not reassigned here.
+					// The processor may replace the collected rows through ref.
 					this.uploadTableProcessor.OnPostTable(this.uploadTableInfo, ref table);
+					e.Rows = table;
 					e.Handled = true;
 				}
 			}
@@ -1205,6 +1205,7 @@ namespace Alnotor.ZalvaVik
 				if (row != null)
 				{
 					e.Handled = this.uploadTableProcessor.OnPostTableRow(this.uploadTableInfo, ref row);
+					e.Row = row;
 					return;
 				}
 			}
@@ -1388,6 +1389,10 @@ namespace Alnotor.ZalvaVik
 								hndImporter.OnPostImport(docType, doc);
 							}
 						}
+						else
+						{
+							throw new Exception(String.Format("Не удалось открыть файл {0}", file));
+						}
 					}
 				}
 				if (doc != null)
@@ -1407,7 +1412,7 @@ namespace Alnotor.ZalvaVik
 							{
 								doc.WarehouseId = warehouses[0].Id;
 							}
-							else
+							else if (warehouses.Count > 1)
 							{
 								throw new Exception("В загружаемых данных отсутствует идентификатор склада при наличии нескольких складов в конфигурации. Требуется указать конкретный склад.");
 							}

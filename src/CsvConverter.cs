@@ -32,10 +32,10 @@ public class CsvConverter : ConverterBase
     private bool endOfSource = false;
     private char separator = ';';
     /// <summary>
-    /// Values holding any of these characters get wrapped in double quotes on write, and their
-    /// inner quotes are doubled first.
+    /// Values holding any of these characters or the Separator get wrapped in double quotes on
+    /// write, and their inner quotes are doubled first.
     /// </summary>
-    private char[] dangerousChars = {'\"', ',', ';'};
+    private char[] dangerousChars = {'\"', ',', ';', '\r', '\n'};
     #endregion
 
     #region Constructors
@@ -253,7 +253,7 @@ public class CsvConverter : ConverterBase
                         ArrayList array = ParseItems(strValue, section.Items.Count);
                         if (IsReadedValid(array))
                         {
-                            DocumentTemplateSectionInfo foundsection = docTemplate.Sections[sectionCounter];
+                            DocumentTemplateSectionInfo foundsection = section;
                             if ((foundsection != null) && (array.Count < foundsection.Items.Count))
                             {
                                 throw new Exception(String.Format("В заголовке секции: {0} не хватает кол-ва полей", foundsection.Name));
@@ -299,7 +299,7 @@ public class CsvConverter : ConverterBase
             // Inner quotes are doubled before the quoting check, so a value like a"b is written as
             // "a""b".
             val = val.Replace("\"", "\"\"");
-            if (val.IndexOfAny(dangerousChars)>=0)
+            if (val.IndexOfAny(dangerousChars)>=0 || val.IndexOf(Separator)>=0)
                 row.Append("\""+val+"\"");
             else
                 row.Append(val);
@@ -448,7 +448,7 @@ public class CsvConverter : ConverterBase
                         {
                             string itemname = array[k] as string;
                             itemname = itemname.Trim();
-                            if (itemname == "") continue;
+                            if (itemname == "") { specialcolumntags.Add(""); continue; }
                             codesourcesnames.Add(itemname);
                             // Recognised column names are mapped to fixed item paths; any other
                             // name is looked up on the item under its own text.
@@ -540,16 +540,16 @@ public class CsvConverter : ConverterBase
                                 }
                                 if (valueobj == null)
                                     valueobj = "";
-                                outputstr = "\"" + valueobj.ToString() + "\"";
+                                outputstr = "\"" + valueobj.ToString().Replace("\"", "\"\"") + "\"";
                             }
-                            rowvalues[j] = outputstr;
+                            rowvalues[ind] = outputstr;
                         }
 
-                        // Cells past the mapped columns up to the common width are filled with
-                        // empty quoted strings.
-                        for (int j = codesources.Count; j < rowvalues.Length; j++)
+                        // Cells left unmapped up to the common width are filled with empty quoted
+                        // strings.
+                        for (int j = 0; j < rowvalues.Length; j++)
                         {
-                            rowvalues[j] = "\"\"";
+                            if (rowvalues[j] == null) rowvalues[j] = "\"\"";
                         }
 
                         streamWriter.WriteLine(String.Join(this.Separator.ToString(), rowvalues));
@@ -609,14 +609,14 @@ public class CsvConverter : ConverterBase
                                                 }
                                             }
                                             rval = Convert.ToString(valueobj);
-                                            rval = "\"" + rval + "\"";
+                                            rval = "\"" + rval.Replace("\"", "\"\"") + "\"";
                                             rowvalues[j] = rval;
                                     }
                                 }
 
-                                for (int j = specialcolumntags.Count; j < rowvalues.Length; j++)
+                                for (int j = 0; j < rowvalues.Length; j++)
                                 {
-                                    rowvalues[j] = "\"\"";
+                                    if (rowvalues[j] == null) rowvalues[j] = "\"\"";
                                 }
                                 streamWriter.WriteLine(String.Join(this.Separator.ToString(), rowvalues));
                                 totalWriten++;

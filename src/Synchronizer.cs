@@ -429,6 +429,12 @@ namespace Alnotor.ZalvaVik
 		/// </summary>
 		private void DownloadEnvironment()
 		{
+			// Without an upload folder there is no cache, and the configuration is taken as it is.
+			if (String.IsNullOrEmpty(this.UploadFolder))
+			{
+				environment = _connector.GetEnvironment();
+				return;
+			}
 			string fileName = Path.Combine(this.UploadFolder, environmentFileName);
 			if (File.Exists(fileName))
 			{

@@ -435,7 +435,7 @@ namespace Alnotor.Warehouse
 			}
 			TableExchangeEventArgs added = new TableExchangeEventArgs { Row = row, Handled = true };
 			Raise(UploadingTableRowAdded, added);
-			if (added.Handled) tableRows.Add(row);
+			if (added.Handled) tableRows.Add(added.Row);
 		}
 
 		public void EndUploadTableArr()

@@ -120,6 +120,10 @@ public class Receipt : Alnotor.ZalvaVik.IDocumentExportProcessor
 				sync.Download();
 				Assert.Equal("demo", sync.Environment.Id);
 				Assert.Contains("<Version>2</Version>", work.Read("Upload/" + Synchronizer.environmentFileName));
+
+				sync.UploadFolder = null;
+				sync.Download();
+				Assert.Null(work.Completed.Result);
 			}
 		}
 	}

@@ -60,17 +60,17 @@ namespace Alnotor.ZalvaVik.Tests
 		{
 			using (WorkFolder work = new WorkFolder())
 			{
-				work.Write("Upload/products.csv", "Код;Наименование\nP1;Молоко\n");
+				work.Write("Upload/products.csv", "Код;Наименование\nP1;\"Молоко \"\"Домик\"\"\"\n");
 				work.Start().Upload();
-				work.Write("Templates/Download/Приход.csv", "#{Document}\nИмя;Поставщик\n#{Document.CurrentItems}\nНаименование;Количество;Серия\n");
+				work.Write("Templates/Download/Приход.csv", "#{Document}\nИмя;;Поставщик\n#{Document.CurrentItems}\nНаименование;;Количество;Серия\n");
 				Document doc = new Document { Name = "ПН-1", DocumentTypeName = "Приход" };
-				doc.SetField("Поставщик", "ООО Ромашка");
+				doc.SetField("Поставщик", "ООО \"Ромашка\"");
 				doc.CurrentItems.Add(new DocumentItem { ProductId = "P1", CurrentQuantity = 4 });
 				CsvConverter converter = (CsvConverter)work.Start().DataConverter;
 				converter.CheckLine = "CHK";
 
 				converter.ConvertDocumentDownload(doc);
-				Assert.Equal(new[] { "Имя;Поставщик", "\"ПН-1\";\"ООО Ромашка\"", "Наименование;Количество;Серия", "\"Молоко\";\"4\";\"0\"", "\"CHK\";\"7\";\"\"" },
+				Assert.Equal(new[] { "Имя;;Поставщик", "\"ПН-1\";\"\";\"ООО \"\"Ромашка\"\"\"", "Наименование;;Количество;Серия", "\"Молоко \"\"Домик\"\"\";\"\";\"4\";\"0\"", "\"CHK\";\"7\";\"\";\"\"" },
 					File.ReadAllLines(Path.Combine(work.Root, "Download/ПН-1.csv")));
 
 				doc.SetField("FileName", "Итог");

@@ -81,7 +81,7 @@ public class Suppliers : Alnotor.ZalvaVik.ITableProcessor
 		{
 			using (WorkFolder work = new WorkFolder())
 			{
-				work.Write("Templates/Upload/Приход.csv", "#Document\nName;Поставщик\n#CurrentItems\nProductId;Количество;Серия;Партия\n");
+				work.Write("Templates/Upload/Приход.csv", "#Document\nName;Поставщик\n#CurrentItems\nProductId;Количество;Серия;Партия\n#Примечание\n");
 				work.Write("Templates/Upload/Приход.cs", @"using Alnotor.Warehouse;
 public class Receipt : Alnotor.ZalvaVik.IDocumentImportProcessor
 {
@@ -95,9 +95,11 @@ public class Receipt : Alnotor.ZalvaVik.IDocumentImportProcessor
 	public void OnPostImport(DocumentType docType, Document doc) { doc.Appointment = ""скрипт""; }
 }");
 				work.Write("Upload/Приход_7.csv", "#Document\nПН-7;ООО Ромашка\n#CurrentItems\nP1;2;11\nP2;3;12\nP3;1\n");
+				work.Write("Upload/Приход_8.csv", "#\nПН-8\n#\nP1;1\n#\nпроверено\n");
 				work.Start().Upload();
 
-				Document doc = work.Storage().GetDocuments(null, false).Single();
+				Assert.Equal(new[] { "P1" }, work.Storage().GetDocuments(null, false).Single(d => d.Name == "ПН-8").CurrentItems.Select(i => i.ProductId));
+				Document doc = work.Storage().GetDocuments(null, false).Single(d => d.Name == "ПН-7");
 				Assert.Equal("ПН-7", doc.Name);
 				Assert.Equal("скрипт", doc.Appointment);
 				Assert.Equal(new[] { "P1", "P3" }, doc.CurrentItems.Select(i => i.ProductId));
@@ -113,9 +115,11 @@ public class Receipt : Alnotor.ZalvaVik.IDocumentImportProcessor
 			{
 				work.Write("Upload/Заказ_1.csv", "#Document\nName\nЗ-1\n");
 				work.Write("Upload/receipt_2.csv", "#Document\nName\nП-2\n");
-				work.Start().Upload();
+				using (File.Open(Path.Combine(work.Root, "Upload/Приход_3.csv"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+					work.Start().Upload();
 
 				Assert.Contains(work.Messages, m => m.IsError && m.Message.Contains("Заказ_1.csv") && m.Message.Contains("Тип документа не найден"));
+				Assert.Contains(work.Messages, m => m.IsError && m.Message.Contains("Не удалось открыть файл Upload/Приход_3.csv"));
 				Assert.Equal("Выгрузка документов завершена с ошибками. 1 документов выгружено.", work.Messages.Last().Message);
 				Document doc = work.Storage().GetDocuments(null, false).Single();
 				Assert.Equal("Приход", doc.DocumentTypeName);
